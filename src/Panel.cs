@@ -661,7 +661,7 @@ namespace EvbeTro
             float cx = row.xMax - axW - 8f * s;
             float cy = row.y + 10f * s;
 
-            if (r.Kind == RuleKind.Bool)
+            if (r.Kind == Kind.Bool)
             {
                 // Compared ignoring case; any value other than "true" shows as OFF.
                 bool on = string.Equals(show, "true", StringComparison.OrdinalIgnoreCase);

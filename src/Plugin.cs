@@ -65,6 +65,7 @@ namespace EvbeTro
 
             // This is the first attempt. Rules.Tick keeps retrying until Lanvevex is hooked.
             Rules.Hook();
+            new Terminal.ConsoleCommand(PanelCommand, "Opens the EvbeTro panel.", args => Panel.Show());
         }
 
         private void Update()

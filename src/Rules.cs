@@ -877,4 +877,12 @@ namespace EvbeTro
             _tv = Lang.Version;
         }
     }
+
+    /// <summary>What a rule holds: a toggle, a whole number or a number.</summary>
+    internal enum Kind
+    {
+        Bool,
+        Int,
+        Float
+    }
 }
