@@ -44,9 +44,9 @@ namespace EvbeTro.Tests
         }
 
         /// <summary>Runs the commands in a new game and returns all it printed.</summary>
-        internal static string Run(string commands, params string[] args) => Run(null, commands, args);
+        internal static string Run(string commands, params string[] args) => RunIn(null, commands, args);
 
-        internal static string Run(string dir, string commands, params string[] args)
+        internal static string RunIn(string dir, string commands, params string[] args)
         {
             using var game = new GameProcess(dir, args);
             game.Send(commands);

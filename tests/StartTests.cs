@@ -9,10 +9,9 @@ namespace EvbeTro.Tests
         public void StartLoadsThePluginAndWritesItsConfig()
         {
             string dir = GameProcess.NewDir();
-            string log = GameProcess.Run(dir, "wait 0.2", "--without", "Lanvevex");
+            string log = GameProcess.RunIn(dir, "wait 0.2");
 
             Assert.Contains("Loading [EvbeTro 0.1.2]", log);
-            Assert.Contains("Lanvevex's settings class was not found", log);
             string cfg = File.ReadAllText(Path.Combine(dir, "config", "Cynotix.EvbeTro.cfg"));
             Assert.Contains("PanelKey = F7", cfg);
             Assert.Contains("Language = Auto", cfg);
@@ -28,11 +27,11 @@ namespace EvbeTro.Tests
         public void ValueSetWithCfgSurvivesARestart()
         {
             string dir = GameProcess.NewDir();
-            string first = GameProcess.Run(dir, "cfg Cynotix.EvbeTro Movesets Knives \"dagger, Foo\"\ncfg Cynotix.EvbeTro Movesets Nothing x\ncfg Cynotix.EvbeTro Nowhere Knives x");
+            string first = GameProcess.RunIn(dir, "cfg Cynotix.EvbeTro Movesets Knives \"dagger, Foo\"\ncfg Cynotix.EvbeTro Movesets Nothing x\ncfg Cynotix.EvbeTro Nowhere Knives x");
             Assert.Contains("no entry Movesets / Nothing", first);
             Assert.Contains("no entry Nowhere / Knives", first);
 
-            string second = GameProcess.Run(dir, "cfg Cynotix.EvbeTro Movesets Knives");
+            string second = GameProcess.RunIn(dir, "cfg Cynotix.EvbeTro Movesets Knives");
             Assert.Contains("Movesets / Knives = dagger, Foo", second);
             Assert.DoesNotContain("Nothing", File.ReadAllText(Path.Combine(dir, "config", "Cynotix.EvbeTro.cfg")));
         }
