@@ -484,7 +484,7 @@ namespace EvbeTro
                 {
                     // Clearing the list for the selected type removes the limit, since an empty
                     // list means all are allowed.
-                    if (_tab <= 1 && Btn(new Rect(box.x + pad, by, 190f * s, bh),
+                    if ((_tab == 0 || _tab == 1) && Btn(new Rect(box.x + pad, by, 190f * s, bh),
                             Lang.T("ui.allowall", "Allow all (this type)"), _btn, _btnHover, _sBtn))
                     {
                         (_tab == 0 ? _mv : _as).Work[(_tab == 0 ? _mv : _as).Sel].Clear();
