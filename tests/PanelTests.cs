@@ -104,10 +104,10 @@ namespace EvbeTro.Tests
         public void SlidersSnapToTheirStepAndStayInTheirRange()
         {
             string[] s = Run("wait 1.5\nkey F7\nclick Stamina\ndrag 1250 278 1300 278\ndrag 1250 356 1500 356\ndrag 1250 589 1100 589\n" +
-                             "wait 0.3\nscreen\n" + Values + "\n" + Elden + "\"Stamina (server)\" StaminaRegenRate\nattack 20");
+                             "wait 0.3\nscreen\n" + Values + "\n" + Elden + "\"Stamina (server)\" StaminaRegenRate\nattack 20\nstamina");
 
             Has(s[0], " 170%\n", " 300%\n", " 10%\n", "stamina.attack=170", "stamina.dodge=300", "E:StaminaRegenRate=10",
-                "StaminaRegenRate = 10\n", "attack: 34");
+                "StaminaRegenRate = 10\n", "attack: 34", "dodge 30 jump 10 run 10");
         }
 
         [Fact]

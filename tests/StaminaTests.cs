@@ -40,17 +40,5 @@ namespace EvbeTro.Tests
                 Set + "\"\"\nwait 0.1\nstamina");
             Assert.Equal(new[] { "dodge 5 jump 10 run 10", "dodge 5 jump 10 run 10", "dodge 10 jump 10 run 10" }, All(log, "(dodge .*)"));
         }
-
-        [Fact]
-        public void StaminaTabSliderTakesEffect()
-        {
-            // The Attack row's slider runs from x 1195 to 1379 at y 277 (0 to 300 %); the roll row's is 78 px lower.
-            string log = GameProcess.Run("key F7\nclick Stamina\ndrag 1287 277 1226 277\ndrag 1287 355 1379 355\nwait 0.4\nattack 20\nstamina\nscreen\n" +
-                "cfg Cynotix.EvbeTro Rules Values");
-            Assert.Contains("attack: 10", log);
-            Assert.Contains("dodge 30 jump 10 run 10", log);
-            Assert.Equal(2, Regex.Matches(log, "Set by the admin").Count);
-            Assert.Contains("Rules / Values = stamina.attack=50;stamina.dodge=300", log);
-        }
     }
 }
