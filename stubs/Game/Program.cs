@@ -53,7 +53,6 @@ internal static class Program
             }
         }
 
-        Localization.instance = new Localization();
         string folder = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
         Load(folder, Path.Combine(Path.GetFullPath(dir), "config"), without);
 

@@ -192,15 +192,13 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
         public abstract string ToDescriptionString();
     }
 
     public sealed class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
     {
         public T[] AcceptableValues { get; }
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T)) { AcceptableValues = acceptableValues; }
+        public AcceptableValueList(params T[] acceptableValues) { AcceptableValues = acceptableValues; }
         public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues);
     }
 
@@ -208,7 +206,7 @@ namespace BepInEx.Configuration
     {
         public T MinValue { get; }
         public T MaxValue { get; }
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T)) { MinValue = minValue; MaxValue = maxValue; }
+        public AcceptableValueRange(T minValue, T maxValue) { MinValue = minValue; MaxValue = maxValue; }
         public override string ToDescriptionString() => "# Acceptable value range: From " + MinValue + " to " + MaxValue;
     }
 

@@ -52,7 +52,6 @@ namespace UnityEngine
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero => new Vector2(0f, 0f);
-        public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
     }
 
@@ -226,11 +225,7 @@ namespace UnityEngine
         }
     }
 
-    public sealed class GUILayoutOption
-    {
-        internal string kind;
-        internal float value;
-    }
+    public sealed class GUILayoutOption { }
 
     /// <summary>
     ///     Controls in the order they are drawn, one row each. A pending click names a control by its
@@ -261,8 +256,9 @@ namespace UnityEngine
         public static void EndHorizontal() { }
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
         public static void EndScrollView() { }
-        public static GUILayoutOption Width(float width) => new GUILayoutOption { kind = "width", value = width };
-        public static GUILayoutOption Height(float height) => new GUILayoutOption { kind = "height", value = height };
-        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption { kind = "expand", value = expand ? 1f : 0f };
+        // Sizes play no part: each control takes one row.
+        public static GUILayoutOption Width(float width) => new GUILayoutOption();
+        public static GUILayoutOption Height(float height) => new GUILayoutOption();
+        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption();
     }
 }

@@ -146,8 +146,6 @@ public sealed class ZRpc
 
     public ZRpc(ISocket socket) { _socket = socket; }
 
-    public ISocket GetSocket() => _socket;
-
     public void Register<T>(string name, Action<ZRpc, T> f) where T : class => _handlers[name] = (rpc, pkg) => f(rpc, pkg as T);
 
     public void Invoke(string method, params object[] parameters)
@@ -236,7 +234,7 @@ public sealed class ZNet
         foreach (ZNetPeer peer in _peers)
         {
             if (peer.m_rpc != rpc) continue;
-            if (peer.m_socket is INamedSocket named) named.SetHostName(name);
+            if (peer.m_socket is ZSocket socket) socket.SetHostName(name);
             peer.m_ready = true;
         }
     }
@@ -278,14 +276,8 @@ public sealed class ZNet
     }
 }
 
-/// <summary>A socket whose host name the server learns from the client's PeerInfo.</summary>
-public interface INamedSocket : ISocket
-{
-    void SetHostName(string name);
-}
-
 /// <summary>A TCP connection on loopback: each package goes as its length and its bytes.</summary>
-public sealed class ZSocket : INamedSocket
+public sealed class ZSocket : ISocket
 {
     private readonly TcpClient _client;
     private readonly NetworkStream _stream;
@@ -326,6 +318,7 @@ public sealed class ZSocket : INamedSocket
 
     public ZPackage Recv() => _in.TryDequeue(out var pkg) ? pkg : null;
     public string GetHostName() => _host;
+    /// <summary>The server learns the host name from the client's PeerInfo.</summary>
     public void SetHostName(string name) => _host = name;
     public bool IsConnected() => _open || !_in.IsEmpty;
 
