@@ -22,7 +22,7 @@ namespace EvbeTro
             if (ce == null) return; // only string entries
 
             string key = ce.Definition.Key;
-            string[] current = Rules.Parse(ce.Value) ?? new string[0];
+            string[] current = Rules.ParseLenient(ce.Value) ?? new string[0];
 
             GUILayout.BeginVertical();
             GUILayout.BeginHorizontal();
@@ -67,8 +67,8 @@ namespace EvbeTro
                     list.Clear();
                     changed = true;
                 }
-                // Saved names outside `Rules.Known` survive until Clear; an empty list saves as no
-                // limit.
+                // While Lanvevex's names are unknown, saved names outside `Rules.Known` survive
+                // until Clear; an empty list saves as no limit.
                 if (changed) ce.Value = string.Join(",", list.ToArray());
             }
             GUILayout.EndVertical();

@@ -83,7 +83,7 @@ namespace EvbeTro
             _as.Work = new List<string>[n];
             for (int i = 0; i < n; i++)
             {
-                string[] mv = Rules.Parse(Rules.Raw(i));
+                string[] mv = Rules.ParseLenient(Rules.Raw(i));
                 string[] a = Ashes.Parse(Ashes.Raw(i), i, true);
                 _mv.Work[i] = mv == null ? new List<string>() : new List<string>(mv);
                 _as.Work[i] = a == null ? new List<string>() : new List<string>(a);

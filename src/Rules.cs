@@ -629,7 +629,7 @@ namespace EvbeTro
 
         /// <summary>Parse once Lanvevex's table is known; before that the names are kept as written
         ///     (at most 64 names of up to 40 characters, without control characters, ';' or '=').</summary>
-        private static string[] ParseLenient(string raw)
+        internal static string[] ParseLenient(string raw)
         {
             // Once Lanvevex's table is known, the strict parse takes over.
             if (_known != null)

@@ -122,10 +122,11 @@ namespace EvbeTro.Tests
         }
 
         [Fact]
-        public void WithoutLanvevexCombatAndGameplayHaveNothingToShow()
+        public void WithoutLanvevexCombatAndGameplayHaveNothingToShowAndMovesetNamesAreKept()
         {
-            string[] s = Run("wait 1.5\nkey F7\nclick Combat\nscreen\nmark\nclick Gameplay\nscreen\nmark\nclick Stamina\nscreen",
-                "--without", "Lanvevex");
+            string[] s = Run(Knives + " \"Backhand Blade,Dagger\"\nwait 1.5\nkey F7\nclick Combat\nscreen\nmark\nclick Gameplay\nscreen\nmark\n" +
+                             "click Stamina\nscreen\nmark\nclick Movesets\nclick Spears\nclick Claymore\nwait 0.3\n" + Knives + "\n" +
+                             "configmanager Movesets Knives Choose\nconfigmanager Movesets Knives Milady\n" + Knives, "--without", "Lanvevex");
 
             const string nothing = "Nothing to show here: Lanvevex was not found on this machine.";
             Assert.Contains(nothing, s[0]);
@@ -133,6 +134,7 @@ namespace EvbeTro.Tests
             Assert.DoesNotContain(nothing, s[2]);
             Assert.Contains("Sprint stamina", s[2]);
             Assert.DoesNotContain("Stamina regeneration", s[2]);
+            Has(s[3], "Movesets / Knives = Backhand Blade,Dagger\n", "Movesets / Knives = Backhand Blade,Dagger,Milady");
         }
 
         [Fact]

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -23,11 +22,8 @@ namespace EvbeTro.Tests
         [Fact]
         public void LenientMovesetNamesKeepUnknownNamesWithinTheirCaps()
         {
-            MethodInfo lenient = typeof(Rules).GetMethod("ParseLenient", BindingFlags.NonPublic | BindingFlags.Static);
-            string[] Parse(string raw) => (string[])lenient.Invoke(null, new object[] { raw });
-
-            Assert.Equal(new[] { "Foo", "Bar" }, Parse("Foo, foo, a=b, x;y, c\td, " + new string('a', 41) + ", Bar"));
-            string[] capped = Parse("a=b, " + Names(70, "N"));
+            Assert.Equal(new[] { "Foo", "Bar" }, Rules.ParseLenient("Foo, foo, a=b, x;y, c\td, " + new string('a', 41) + ", Bar"));
+            string[] capped = Rules.ParseLenient("a=b, " + Names(70, "N"));
             Assert.Equal(64, capped.Length);
             Assert.Equal("N63", capped[63]);
         }
