@@ -173,7 +173,7 @@ namespace EvbeTro
             try
             {
                 string plugins = Paths.PluginPath;
-                foreach (System.Reflection.Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
+                foreach (Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
                 {
                     if (asm == typeof(Rules).Assembly)
                     {
@@ -304,7 +304,7 @@ namespace EvbeTro
                 FieldInfo state = AccessTools.Field(settings, "ErClasses");
                 if (state?.GetValue(null) is IEnumerable classes)
                 {
-                    var list = new System.Collections.Generic.List<string>(64);
+                    var list = new List<string>(64);
                     foreach (object o in classes)
                     {
                         // Non-string items and repeats are dropped, and the order is kept. If the
@@ -426,14 +426,14 @@ namespace EvbeTro
         internal static bool RemoteAdmin;
 
         /// <summary>Lists and rules a server sent.</summary>
-        internal static void SetRemote(string[] raw, System.Collections.Generic.Dictionary<string, string> rules, bool serverHasLanvevex, string[] ashes, bool admin)
+        internal static void SetRemote(string[] raw, Dictionary<string, string> rules, bool serverHasLanvevex, string[] ashes, bool admin)
         {
             _remote = raw;
             RemoteAdmin = admin;
             Ashes.SetRemote(ashes);
             // A missing rule set becomes empty, so RuleBook.Remote is never null while the
             // server's lists are held.
-            RuleBook.Remote = rules ?? new System.Collections.Generic.Dictionary<string, string>();
+            RuleBook.Remote = rules ?? new Dictionary<string, string>();
             RuleBook.RemoteEld = serverHasLanvevex;
             Changed(false);
             Panel.Reload();
@@ -473,7 +473,7 @@ namespace EvbeTro
 
         /// <summary>The panel writes through here: the config is saved once for the whole batch,
         ///     and the change is applied and announced once at the end.</summary>
-        internal static void ApplyLocal(string[] raw, System.Collections.Generic.Dictionary<string, string> rules, string[] ashes)
+        internal static void ApplyLocal(string[] raw, Dictionary<string, string> rules, string[] ashes)
         {
             if (_local == null || raw == null)
             {
@@ -598,7 +598,7 @@ namespace EvbeTro
 
             string[] known = Known;
 
-            var result = new System.Collections.Generic.List<string>(8);
+            var result = new List<string>(8);
             string[] parts = raw.Split(',');
             foreach (string part in parts)
             {
@@ -642,7 +642,7 @@ namespace EvbeTro
                 return null;
             }
 
-            var outList = new System.Collections.Generic.List<string>(8);
+            var outList = new List<string>(8);
             string[] parts = raw.Split(',');
             // The 64 cap counts accepted names, not parts.
             for (int i = 0; i < parts.Length && outList.Count < 64; i++)
@@ -772,8 +772,8 @@ namespace EvbeTro
             }
         }
 
-        private static readonly System.Collections.Generic.Dictionary<string, object> _origAV =
-            new System.Collections.Generic.Dictionary<string, object>();
+        private static readonly Dictionary<string, object> _origAV =
+            new Dictionary<string, object>();
 
         private static readonly string[] AppliedRaw = new string[Types.Length];
 
