@@ -54,12 +54,12 @@ namespace EvbeTro
         private static IDictionary _shown;
         private static IDictionary _entries;
         private static FieldInfo _version;
-        private static FieldInfo _accessor;
+        private static FieldInfo _acceptableValues;
 
         private static bool _hooked;
         private static bool _refreshed;
         private static bool _discovered;
-        private static int _tries;
+        private static int _discoverTries;
         private static int _hookTries;
         private static float _nextHook;
         private static float _nextDiscover;
@@ -301,8 +301,8 @@ namespace EvbeTro
                 _hooked = true;
 
                 // the real table of moveset names (if it is missing, the fixed copy)
-                FieldInfo state = AccessTools.Field(settings, "ErClasses");
-                if (state?.GetValue(null) is IEnumerable classes)
+                FieldInfo erClasses = AccessTools.Field(settings, "ErClasses");
+                if (erClasses?.GetValue(null) is IEnumerable classes)
                 {
                     var list = new List<string>(64);
                     foreach (object o in classes)
@@ -331,7 +331,7 @@ namespace EvbeTro
                 _version = AccessTools.Field(settings, "MovesetVersion");
                 // AcceptableValues has only a getter, so the field behind it is written. If that
                 // field is not found, SetChoices does nothing.
-                _accessor = typeof(ConfigDescription).GetField("<AcceptableValues>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic);
+                _acceptableValues = typeof(ConfigDescription).GetField("<AcceptableValues>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic);
 
                 // A separate Harmony id from the plugin's own PatchAll instance.
                 var harmony = new Harmony(Plugin.Guid + ".lanvevex");
@@ -390,9 +390,9 @@ namespace EvbeTro
                 if (_hooked && !_discovered && _eldCfg != null && Time.unscaledTime >= _nextDiscover)
                 {
                     _nextDiscover = Time.unscaledTime + 1f;
-                    // Short-circuit: _tries grows only when Discover found nothing. After 20 empty
-                    // tries the search stops for good.
-                    _discovered = RuleBook.Discover(_eldCfg) > 0 || ++_tries > 20;
+                    // Short-circuit: _discoverTries grows only when Discover found nothing. After 20
+                    // empty tries the search stops for good.
+                    _discovered = RuleBook.Discover(_eldCfg) > 0 || ++_discoverTries > 20;
                     if (_discovered)
                     {
                         // This is subscribed only once, because _discovered never goes back to
@@ -781,7 +781,7 @@ namespace EvbeTro
         ///     list while there is one, else the entry's original choices</summary>
         private static void SetChoices(string type, string[] allowed)
         {
-            if (_entries == null || _accessor == null || !_entries.Contains(type))
+            if (_entries == null || _acceptableValues == null || !_entries.Contains(type))
             {
                 return;
             }
@@ -800,7 +800,7 @@ namespace EvbeTro
             }
 
             // A null list puts the saved original choices back.
-            _accessor.SetValue(entry.Description, allowed != null ? new AcceptableValueList<string>(allowed) : orig);
+            _acceptableValues.SetValue(entry.Description, allowed != null ? new AcceptableValueList<string>(allowed) : orig);
         }
 
         /// <summary>The configuration manager rebuilds its entry only when MovesetVersion changes</summary>
