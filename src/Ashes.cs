@@ -175,7 +175,7 @@ namespace EvbeTro
                 _name = AccessTools.Field(info, "Name");
                 // These four serve only the wheel and are not required; if they are missing,
                 // WheelStart fails inside its own catch.
-                _local2 = AccessTools.Field(ctrl, "Local");
+                _localController = AccessTools.Field(ctrl, "Local");
                 _classSkill = AccessTools.Method(ctrl, "ClassSkill");
                 _skillKeyOf = AccessTools.Method(ctrl, "SkillKey");
                 _skillItem = AccessTools.PropertyGetter(ctrl, "SkillItem");
@@ -192,7 +192,7 @@ namespace EvbeTro
                 // Must follow _index, which ReadNames uses to check each name.
                 ReadNames(settings);
 
-                var harmony = new Harmony("Cynotix.EvbeTro.ashes");
+                var harmony = new Harmony(Plugin.Guid + ".ashes");
                 harmony.Patch(owner, postfix: new HarmonyMethod(typeof(Ashes), nameof(AfterOwnSkill)));
                 // The wheel step below cannot undo this: its failure only leaves the wheel
                 // unfiltered.
@@ -265,18 +265,18 @@ namespace EvbeTro
                 }
                 // A weapon without a type key is not limited.
                 if (type == null) return;
-                var the = Allowed(type);
-                if (the == null) return;
+                var allowed = Allowed(type);
+                if (allowed == null) return;
 
                 var name = NameOf(__result);
                 if (name == null) return;
                 // The chosen ash is allowed; otherwise the first allowed one that exists, or none
-                for (int i = 0; i < the.Length; i++)
-                    if (string.Equals(the[i], name, StringComparison.Ordinal)) return;
-                for (int i = 0; i < the.Length; i++)
+                for (int i = 0; i < allowed.Length; i++)
+                    if (string.Equals(allowed[i], name, StringComparison.Ordinal)) return;
+                for (int i = 0; i < allowed.Length; i++)
                 {
                     // Allowed names that this Lanvevex cannot resolve are skipped.
-                    int j = _index(the[i]);
+                    int j = _index(allowed[i]);
                     if (j >= 0) { __result = j; return; }
                 }
                 // None of the allowed names resolves, so the weapon gets no skill: with the list
@@ -319,7 +319,7 @@ namespace EvbeTro
             _wheelDefault = null;
             try
             {
-                var c = _local2 == null ? null : _local2.GetValue(null);
+                var c = _localController == null ? null : _localController.GetValue(null);
                 if (c == null) return;
                 // What the player holds: no item means bare hands
                 var item = _skillItem == null ? null : _skillItem.Invoke(c, null);
@@ -352,7 +352,7 @@ namespace EvbeTro
                 if (string.Equals(_wheelAllowed[i], __0, StringComparison.Ordinal)) return;
             __result = -1;
         }
-        static FieldInfo _local2;            // Controller.Local
+        static FieldInfo _localController;   // Controller.Local
         static MethodInfo _classSkill;       // Controller.ClassSkill
         static MethodInfo _skillKeyOf;       // Controller.SkillKey
         static MethodInfo _skillItem;        // Controller.SkillItem's getter
