@@ -137,7 +137,7 @@ namespace EvbeTro
         /// <summary>
         /// The list tabs take no RuleBook key; only the rule tabs look theirs up.
         /// </summary>
-        private static readonly string[] TabKeys = new string[] { null, null, "Combat", "Stamina", "Gameplay" };
+        private static readonly string[] TabKeys = new string[] { null, null, RuleBook.TabCombat, RuleBook.TabStamina, RuleBook.TabGameplay };
         private const float ApplyDelay = 0.15f;
         private const string DiscordUrl = "https://chat.example/invite";
         private const string GitHubUrl = "https://code.example/evbetro";
@@ -366,7 +366,7 @@ namespace EvbeTro
             _ver++;
         }
 
-        private static void Names0()
+        private static void TranslateNames()
         {
             Lang.T("tab.movesets", "Movesets");
             // Names and tab titles are re-translated only when the language version changes.
@@ -385,7 +385,7 @@ namespace EvbeTro
             try
             {
                 Build();
-                Names0();
+                TranslateNames();
                 if (_mv.Work == null) Load();
 
                 bool can = CanEdit;
@@ -434,7 +434,7 @@ namespace EvbeTro
                 }
 
                 // Five flags packed as bits. The status text is rebuilt only when one of them
-                // changes, or after Names0 resets _statusKey on a language change.
+                // changes, or after TranslateNames resets _statusKey on a language change.
                 int skey = (can ? 1 : 0) | (client ? 2 : 0) | (Rules.HasRemote ? 4 : 0) | (Rules.EldenHooked ? 8 : 0) | (Rules.EldenBroken ? 16 : 0);
                 if (skey != _statusKey || _statusText == null)
                 {
