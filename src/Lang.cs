@@ -10,7 +10,7 @@ using UnityEngine;
 
 namespace EvbeTro
 {
-    // Translated strings of the EM window, one JSON file per language in Translations/
+    // Translated strings of the panel, one JSON file per language in Translations/
     // (key → text). Auto follows the game's own language; otherwise the Language
     // setting names the file. Any key missing falls back to English.
     internal static class Lang

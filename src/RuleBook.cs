@@ -164,7 +164,7 @@ internal static class RuleBook
                 // discovered.
                 string id = "E:" + d.Key;
                 if (ById.ContainsKey(id)) continue;   // not a duplicate
-                if (!RuleBook.ValidId(id)) continue;           // bad charset / too long: never stored, row would do nothing
+                if (!ValidId(id)) continue;                    // bad charset / too long: never stored, row would do nothing
 
                 ConfigEntryBase entry;
                 // An indexer failure only skips that key.
@@ -184,9 +184,9 @@ internal static class RuleBook
                 r.ServerSide = server;
                 r.Entry = entry;
                 r.Kind = kind;
-                string did = entry.Description != null ? entry.Description.Description : null;   // lanvevex.cfg's own note
+                string note = entry.Description != null ? entry.Description.Description : null;   // lanvevex.cfg's own note
                 r.Label = known ? meta[1] : d.Key;
-                r.Help = known ? meta[2] : (string.IsNullOrEmpty(did) ? d.Key : did);
+                r.Help = known ? meta[2] : (string.IsNullOrEmpty(note) ? d.Key : note);
                 r.Unit = known ? meta[3] : "";
                 // Entries without wording go to Stamina when their section contains "Stamina",
                 // otherwise to Combat, never to Gameplay.
